@@ -237,7 +237,7 @@ namespace ParseModule
                 {"Class", "AssetLibrary"},
                 {"DateTime", LastDownloadCheck.lastUpdate},
             };
-            Server.CloudCall("CheckAssetLibrary", processParams, result =>
+            Server.CloudCall<ServerAsset>("CheckAssetLibrary", processParams, result =>
             {
                 List<ServerAsset> assetsToUpdate = new List<ServerAsset>(result.payload);
 
