@@ -55,7 +55,7 @@ namespace ParseModule
         {
             get
             {
-				return false;
+				return skipDownload;
             }
         }
 
@@ -248,9 +248,9 @@ namespace ParseModule
 
                 ConsolidateDownloadQueue(assetsToUpdate, (assetsToFetch =>
                 {
-                    // Bundles that were already queued are fetched again by name and downloaded
-                    // ahead of the newly reported ones.
-                    if (assetsToFetch.Count > assetsToUpdate.Count)
+                    // Bundles queued by earlier runs are fetched again by name and downloaded ahead
+                    // of the newly reported ones.
+                    if (assetsToFetch.Count > 0)
                     {
                         FetchForDownload(assetsToFetch, (fetchedAssets =>
                         {
@@ -271,16 +271,16 @@ namespace ParseModule
         }
 
         /// <summary>
-        /// Adds new bundle names to the persisted queue. Names already queued are returned as the
-        /// fetch list instead of being added twice.
+        /// Adds new bundle names to the persisted queue. Names queued by earlier runs that the
+        /// server did not report this time are returned as the fetch list.
         /// </summary>
         private static void ConsolidateDownloadQueue(List<ServerAsset> assetsToUpdate, Action<List<string>> callback)
         {
             if (Log.Validate(Log.Type.Server, Log.Verbosity.Entry))
                 Debug.Log("AssetDownloader - ConsolidateDownloadQueue");
 
-            List<string> assetsToFetch = new List<string>();
             List<string> assetDownloadQueue = AssetDownloadQueue;
+            List<string> assetsToFetch = assetDownloadQueue.Where(name => !assetsToUpdate.Exists(asset => asset.Name == name)).ToList();
 
             //If the asset isn't in the asset download queue, add it!
             for (int index = 0; index < assetsToUpdate.Count; index++)
@@ -288,10 +288,6 @@ namespace ParseModule
                 if (!AssetDownloadQueue.Contains(assetsToUpdate[index].Name))
                 {
                     assetDownloadQueue.Add(assetsToUpdate[index].Name);
-                }
-                else
-                {
-                    assetsToFetch.Add(assetsToUpdate[index].Name);
                 }
             }
 
@@ -361,7 +357,9 @@ namespace ParseModule
                 // Unloaded once the asset names are read; the bytes are saved to disk and loaded
                 // from there later.
                 request.assetBundle.Unload(true);
-                AssetDownloadQueue.Remove(serverAssets[index].Name);
+                List<string> assetDownloadQueue = AssetDownloadQueue;
+                assetDownloadQueue.Remove(serverAssets[index].Name);
+                AssetDownloadQueue = assetDownloadQueue;
 
                 FileIO.WriteToDisk(request.bytes, serverAssets[index].Name + ".unity3d", string.Empty);
             }
