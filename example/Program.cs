@@ -26,20 +26,11 @@ namespace Example
             host.AddComponent<AssetDownloader>().skipDownload = args.Contains("--skipDownload");
             host.AddComponent<AssetLibrary>();
 
-            // Every sync load comes before the async ones: a sync load of a bundle that an async
-            // load is still reading throws in AssetLibrary.
             string[] names = args.Skip(3).Where(arg => arg != "--skipDownload").ToArray();
             int pending = 1;
             AssetDownloader.Initialize(() =>
             {
                 Console.WriteLine("AssetDownloader initialized");
-                foreach (string name in names)
-                {
-                    if (AssetLibrary.BundleExists(name))
-                        Console.WriteLine("Load " + name + ": " + string.Join(", ", AssetLibrary.Load(name).Select(asset => asset.name)));
-                    else
-                        Console.WriteLine("Load " + name + ": " + AssetLibrary.Load<TextAsset>(name).text);
-                }
                 foreach (string name in names)
                 {
                     pending++;
@@ -52,9 +43,17 @@ namespace Example
                     else
                         AssetLibrary.LoadAsync<TextAsset>(name, asset =>
                         {
-                            Console.WriteLine("LoadAsync " + name + ": " + asset.text);
+                            Console.WriteLine("LoadAsync " + name + ": " + asset?.text);
                             pending--;
                         });
+                }
+                // The async loads start first, so the sync loads come while they are still reading.
+                foreach (string name in names)
+                {
+                    if (AssetLibrary.BundleExists(name))
+                        Console.WriteLine("Load " + name + ": " + string.Join(", ", AssetLibrary.Load(name).Select(asset => asset.name)));
+                    else
+                        Console.WriteLine("Load " + name + ": " + AssetLibrary.Load<TextAsset>(name)?.text);
                 }
                 pending--;
             });

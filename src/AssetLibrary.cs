@@ -39,6 +39,12 @@ namespace ParseModule
             // lowercase paths.
             string assetName = searchAssetName.ToLower();
             string bundleName = GetBundleName(assetName);
+            if (bundleName == null)
+            {
+                if (callback != null)
+                    callback(null);
+                return;
+            }
 
             if (_loadQueue.ContainsKey(bundleName))
                 _loadQueue[bundleName]++;
@@ -47,7 +53,7 @@ namespace ParseModule
 
             // The count is taken before loading starts and released in the callback, so a bundle
             // shared by overlapping loads stays open until the last one finishes.
-            Instance.StartCoroutine(LoadAssetBundle(bundleName, (bundle => Instance.StartCoroutine(AsyncLoadAsset(bundle.LoadAssetAsync(assetName), ((T result) =>
+            Instance.StartCoroutine(LoadAssetBundle(bundleName, (bundle => Instance.StartCoroutine(AsyncLoadAsset(bundle != null ? bundle.LoadAssetAsync<T>(assetName) : null, ((T result) =>
             {
                 UnloadBundle(bundleName, false);
                 if (callback != null)
@@ -69,7 +75,7 @@ namespace ParseModule
             else
                 _loadQueue.Add(bundleName, 1);
 
-            Instance.StartCoroutine(LoadAssetBundle(bundleName, (bundle => Instance.StartCoroutine(AsyncLoadAssets(bundle.LoadAllAssetsAsync(), ((UnityEngine.Object[] result) =>
+            Instance.StartCoroutine(LoadAssetBundle(bundleName, (bundle => Instance.StartCoroutine(AsyncLoadAssets(bundle != null ? bundle.LoadAllAssetsAsync() : null, ((UnityEngine.Object[] result) =>
             {
                 UnloadBundle(bundleName, false);
                 if (callback != null)
@@ -89,6 +95,8 @@ namespace ParseModule
         {
             string assetName = searchAssetName.ToLower();
             string bundleName = GetBundleName(assetName);
+            if (bundleName == null)
+                return null;
   
             if (_loadQueue.ContainsKey(bundleName))
                 _loadQueue[bundleName]++;
@@ -96,7 +104,7 @@ namespace ParseModule
                 _loadQueue.Add(bundleName, 1);
 
             AssetBundle bundle = LoadAssetBundleSync(bundleName);
-            T result = bundle.LoadAsset<T>(assetName);
+            T result = bundle != null ? bundle.LoadAsset<T>(assetName) : null;
             UnloadBundle(bundleName, false);
 
             return result;
@@ -113,8 +121,7 @@ namespace ParseModule
 
             AssetBundle bundle = LoadAssetBundleSync(bundleName);
             UnityEngine.Object[] result = new UnityEngine.Object[0];
-            // On a missing bundle the count taken above is not released, and an empty array is
-            // returned.
+            // On a missing bundle an empty array is returned.
             if (bundle == null)
             {
                 if (Log.Validate(Log.Type.Server, Log.Verbosity.Error))
@@ -123,8 +130,8 @@ namespace ParseModule
             else
             {
                 result = bundle.LoadAllAssets();
-                UnloadBundle(bundleName, false);
             }
+            UnloadBundle(bundleName, false);
 
             return result;
         }
@@ -150,7 +157,7 @@ namespace ParseModule
                 if (Log.Validate(Log.Type.Server, Log.Verbosity.Error))
                     Debug.LogError("Bundle Load Error : Error loading asset bundle, no bundle found containing: " + assetName);
             }
-            // Null when the asset is not catalogued; callers go on using it as a bundle name.
+            // Null when the asset is not catalogued; callers then load nothing.
             return bundleName;
         }
 
@@ -176,10 +183,11 @@ namespace ParseModule
 
             if (isLoading)
             {
-                while (!request.isDone)
+                // The first caller disposes the request, so the waiting caller takes the bundle
+                // from _loadedBundles once the load is no longer in progress.
+                while (_loadingBundles.ContainsKey(bundleToLoad))
                     yield return null;
-                // The waiting caller takes the bundle from the request, not from _loadedBundles.
-                bundle = request.assetBundle;
+                _loadedBundles.TryGetValue(bundleToLoad, out bundle);
             }
             else
             {
@@ -194,11 +202,14 @@ namespace ParseModule
                         if (Log.Validate(Log.Type.Server, Log.Verbosity.Error))
                             Debug.LogError("Bundle Load Exception : Error loading asset bundle " + bundleName + ". " + request.error);
                     }
-                    bundle = request.assetBundle;
-
-                    // Added even when the request failed, so later loads get the same failed
-                    // result until the bundle is unloaded.
-                    _loadedBundles.Add(bundleToLoad, bundle);
+                    // A synchronous load may have loaded the bundle meanwhile. A failed bundle is
+                    // not kept, so a later load tries again.
+                    if (!_loadedBundles.TryGetValue(bundleToLoad, out bundle))
+                    {
+                        bundle = request.assetBundle;
+                        if (bundle != null)
+                            _loadedBundles.Add(bundleToLoad, bundle);
+                    }
                     _loadingBundles.Remove(bundleToLoad);
                     request.Dispose();
                 }
@@ -223,11 +234,13 @@ namespace ParseModule
                 if (FileIO.FileExists(bundleName, string.Empty))
                 {
                     // A null placeholder marks the bundle as loading while the synchronous read
-                    // runs.
-                    _loadingBundles.Add(bundleToLoad, null);
+                    // runs; it takes the place of an asynchronous load's request, which then uses
+                    // this bundle.
+                    _loadingBundles[bundleToLoad] = null;
                     byte[] bytes = FileIO.ReadFromDisk<byte[]>(bundleName, FileIO.GetSaveLocationPrefix());
                     bundle = AssetBundle.CreateFromMemoryImmediate(bytes);
-                    _loadedBundles.Add(bundleToLoad, bundle);
+                    if (bundle != null)
+                        _loadedBundles.Add(bundleToLoad, bundle);
                     _loadingBundles.Remove(bundleToLoad);
                 }
                 else
@@ -244,7 +257,7 @@ namespace ParseModule
         {
             yield return bundleReq;
 
-            UnityEngine.Object asset = bundleReq.asset;
+            UnityEngine.Object asset = bundleReq != null ? bundleReq.asset : null;
 
             callback((T)asset);
         }
@@ -253,7 +266,7 @@ namespace ParseModule
         {
             yield return bundleReq;
 
-            UnityEngine.Object[] asset = bundleReq.allAssets;
+            UnityEngine.Object[] asset = bundleReq != null ? bundleReq.allAssets : new UnityEngine.Object[0];
 
             callback(asset);
         }

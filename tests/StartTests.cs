@@ -74,15 +74,23 @@ namespace ParseModule.Tests
         }
 
         [Fact]
-        public void ABundleNotOnDiskLoadsNothing()
+        public void AMissingBundleOrAssetLoadsNothing()
         {
             Start(NoServer());
-            File.Delete(Path.Combine(_save, "shipped.unity3d"));
+            string bundle = Path.Combine(_save, "shipped.unity3d");
+            File.Delete(bundle);
 
-            string output = Start(NoServer(), "shipped").output;
+            (int exitCode, string output) = Start(NoServer(), "hello", "shipped", "nothing");
 
-            Assert.Contains("Load shipped: " + Environment.NewLine, output);
+            Assert.Equal(0, exitCode);
+            foreach (string load in new[] { "Load hello", "LoadAsync hello", "Load shipped", "LoadAsync shipped", "Load nothing", "LoadAsync nothing" })
+                Assert.Contains(load + ": " + Environment.NewLine, output);
             Assert.Contains("no bundle found with the name: shipped", output);
+            Assert.Contains("no bundle found containing: nothing", output);
+
+            // A file that is not a bundle loads nothing either, and is not kept as loaded.
+            File.WriteAllText(bundle, "not a bundle");
+            Assert.Equal(0, Start(NoServer(), "shipped").exitCode);
         }
 
         [Fact]

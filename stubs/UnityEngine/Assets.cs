@@ -49,6 +49,7 @@ namespace UnityEngine
         public void Dispose()
         {
             bytes = null;
+            _assetBundle = null;
         }
 
         private async Task Fetch(Uri url)
@@ -96,10 +97,22 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, byte[]> _assets = new Dictionary<string, byte[]>();
 
+        /// <summary>
+        /// Null when the data is not a bundle.
+        /// </summary>
         public static AssetBundle CreateFromMemoryImmediate(byte[] binary)
         {
             AssetBundle bundle = new AssetBundle();
-            using (ZipArchive archive = new ZipArchive(new MemoryStream(binary)))
+            ZipArchive archive;
+            try
+            {
+                archive = new ZipArchive(new MemoryStream(binary));
+            }
+            catch (InvalidDataException)
+            {
+                return null;
+            }
+            using (archive)
             {
                 foreach (ZipArchiveEntry entry in archive.Entries.Where(entry => entry.Name.Length > 0))
                 {
@@ -131,9 +144,9 @@ namespace UnityEngine
             return _assets.Keys.Select(Create).ToArray();
         }
 
-        public AssetBundleRequest LoadAssetAsync(string assetName)
+        public AssetBundleRequest LoadAssetAsync<T>(string assetName) where T : Object
         {
-            return new AssetBundleRequest { asset = LoadAsset<Object>(assetName) };
+            return new AssetBundleRequest { asset = LoadAsset<T>(assetName) };
         }
 
         public AssetBundleRequest LoadAllAssetsAsync()
