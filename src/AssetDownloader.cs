@@ -243,8 +243,10 @@ namespace ParseModule
 
                 AssetDownloaderData lastCheck = new AssetDownloaderData(DateTime.UtcNow);
                 // Saved before the download starts, so a failed download is picked up through the
-                // queue and not by the date.
-                LastDownloadCheck = lastCheck;
+                // queue and not by the date. A failed check keeps the old date, so its changes are
+                // asked for again.
+                if (result.isSuccessful)
+                    LastDownloadCheck = lastCheck;
 
                 ConsolidateDownloadQueue(assetsToUpdate, (assetsToFetch =>
                 {
@@ -349,6 +351,7 @@ namespace ParseModule
                     Debug.LogError("Bundle Download Exception : Error loading asset bundle: " + serverAssets[index].Name + " - Error: " + request.error);
                     // Stops the whole run; the failed bundle and the ones after it stay queued for
                     // the next check.
+                    request.Dispose();
                     break;
                 }
                 Debug.Log("AssetDownloader - Save : Asset bundle = " + serverAssets[index].Name);
@@ -362,6 +365,7 @@ namespace ParseModule
                 AssetDownloadQueue = assetDownloadQueue;
 
                 FileIO.WriteToDisk(request.bytes, serverAssets[index].Name + ".unity3d", string.Empty);
+                request.Dispose();
             }
             isDownloading = false;
             callback();
@@ -381,7 +385,7 @@ namespace ParseModule
 
         /// <summary>
         /// Keys are file names stripped of folder and extension: "assets/ui/icon.png" gives "icon".
-        /// Names without a dot are not handled by this arithmetic.
+        /// File names without a dot are not handled by this arithmetic.
         /// </summary>
         private static void RecordAssets(string bundleName, string[] assetNames)
         {
@@ -391,7 +395,7 @@ namespace ParseModule
             var catalogue = AssetBundleCatalogue;
             for (int index = 0; index < assetNames.Length; ++index)
             {
-                string assetName = assetNames[index].Substring(assetNames[index].LastIndexOf("/") + 1, assetNames[index].IndexOf(".") - 1 - assetNames[index].LastIndexOf("/"));
+                string assetName = assetNames[index].Substring(assetNames[index].LastIndexOf("/") + 1, assetNames[index].IndexOf(".", assetNames[index].LastIndexOf("/") + 1) - 1 - assetNames[index].LastIndexOf("/"));
                 if (!catalogue.ContainsKey(assetName))
                 {
                     catalogue.Add(assetName, bundleName);

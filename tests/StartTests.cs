@@ -135,13 +135,19 @@ namespace ParseModule.Tests
         [Fact]
         public void AFailedCloudCallStillCallsBack()
         {
-            File.Delete(Path.Combine(_data, "AssetLibrary.json"));
+            string file = Path.Combine(_data, "AssetLibrary.json");
+            File.Move(file, file + ".later");
+            string server = StartServer();
 
-            (int exitCode, string output) = Start(StartServer(), "hello");
+            (int exitCode, string output) = Start(server, "hello");
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Server - CloudCall Error : CheckAssetLibrary", output);
             Assert.Contains("LoadAsync hello: Hello from the shipped bundle", output);
+
+            // The failed check did not move the date on, so the next start gets the changes.
+            File.Move(file + ".later", file);
+            Assert.Contains("LoadAsync news: News from the server", Start(server, "news").output);
         }
 
         [Fact]
