@@ -155,13 +155,13 @@ namespace ParseModule
             if (bundleTime.ToUniversalTime() > ResourceBundlesCached.lastUpdate)
             {
                 // This branch checks only reachability, not SkipDownload.
-                CacheLocalBundles(new System.Action(() =>
+                CacheLocalBundles(() =>
                 {
                     if (Reachability.IsServerReachable)
                         CheckForUpdates(callback);
                     else
                         callback();
-                }));
+                });
             }
             else if (Reachability.IsServerReachable && !Instance.SkipDownload)
             {
@@ -241,12 +241,11 @@ namespace ParseModule
             {
                 List<ServerAsset> assetsToUpdate = new List<ServerAsset>(result.payload);
 
-                AssetDownloaderData lastCheck = new AssetDownloaderData(DateTime.UtcNow);
                 // Saved before the download starts, so a failed download is picked up through the
                 // queue and not by the date. A failed check keeps the old date, so its changes are
                 // asked for again.
                 if (result.isSuccessful)
-                    LastDownloadCheck = lastCheck;
+                    LastDownloadCheck = new AssetDownloaderData(DateTime.UtcNow);
 
                 ConsolidateDownloadQueue(assetsToUpdate, (assetsToFetch =>
                 {
