@@ -332,13 +332,13 @@ namespace ParseModule
 
             for (int index = 0; index < serverAssets.Count; index++)
             {
-                if (string.IsNullOrEmpty(GetBundlePlatform(serverAssets[index])))
+                if (string.IsNullOrEmpty(GetBundleUrl(serverAssets[index])))
                 {
                     // Bundles without a URL are skipped but still count in bundleCount, so
                     // progress may not reach 1.
                     continue;
                 }
-                WWW request = new WWW(GetBundlePlatform(serverAssets[index]));
+                WWW request = new WWW(GetBundleUrl(serverAssets[index]));
                 while (!request.isDone)
                 {
                     progress = ((request.progress * 100f / bundleCount) + previousProgress) / 100f;
@@ -370,7 +370,7 @@ namespace ParseModule
             callback();
         }
 
-        private static string GetBundlePlatform(ServerAsset serverAsset)
+        private static string GetBundleUrl(ServerAsset serverAsset)
         {
             return serverAsset.AndroidBundle;
         }

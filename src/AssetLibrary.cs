@@ -191,16 +191,16 @@ namespace ParseModule
             }
             else
             {
-                string bundleName = bundleToLoad + ".unity3d";
-                if (FileIO.FileExists(bundleName, string.Empty))
+                string fileName = bundleToLoad + ".unity3d";
+                if (FileIO.FileExists(fileName, string.Empty))
                 {
-                    request = new WWW("file://" + FileIO.GetSaveLocationPrefix() + bundleName);
+                    request = new WWW("file://" + FileIO.GetSaveLocationPrefix() + fileName);
                     _loadingBundles.Add(bundleToLoad, request);
                     yield return request;
                     if (request.error != null)
                     {
                         if (Log.Validate(Log.Type.Server, Log.Verbosity.Error))
-                            Debug.LogError("Bundle Load Exception : Error loading asset bundle " + bundleName + ". " + request.error);
+                            Debug.LogError("Bundle Load Exception : Error loading asset bundle " + fileName + ". " + request.error);
                     }
                     // A synchronous load may have loaded the bundle meanwhile. A failed bundle is
                     // not kept, so a later load tries again.
@@ -230,14 +230,14 @@ namespace ParseModule
             AssetBundle bundle;
             if (!_loadedBundles.TryGetValue(bundleToLoad, out bundle))
             {
-                string bundleName = bundleToLoad + ".unity3d";
-                if (FileIO.FileExists(bundleName, string.Empty))
+                string fileName = bundleToLoad + ".unity3d";
+                if (FileIO.FileExists(fileName, string.Empty))
                 {
                     // A null placeholder marks the bundle as loading while the synchronous read
                     // runs; it takes the place of an asynchronous load's request, which then uses
                     // this bundle.
                     _loadingBundles[bundleToLoad] = null;
-                    byte[] bytes = FileIO.ReadFromDisk<byte[]>(bundleName, FileIO.GetSaveLocationPrefix());
+                    byte[] bytes = FileIO.ReadFromDisk<byte[]>(fileName, FileIO.GetSaveLocationPrefix());
                     bundle = AssetBundle.CreateFromMemoryImmediate(bytes);
                     if (bundle != null)
                         _loadedBundles.Add(bundleToLoad, bundle);
@@ -246,7 +246,7 @@ namespace ParseModule
                 else
                 {
                     if (Log.Validate(Log.Type.Server, Log.Verbosity.Error))
-                        Debug.LogError("Bundle Load Exception : Error loading asset bundle " + bundleName + " does not exist! Please download asset bundles before attempting to access them.");
+                        Debug.LogError("Bundle Load Exception : Error loading asset bundle " + fileName + " does not exist! Please download asset bundles before attempting to access them.");
                 }
             }
 
@@ -266,9 +266,9 @@ namespace ParseModule
         {
             yield return bundleReq;
 
-            UnityEngine.Object[] asset = bundleReq != null ? bundleReq.allAssets : new UnityEngine.Object[0];
+            UnityEngine.Object[] assets = bundleReq != null ? bundleReq.allAssets : new UnityEngine.Object[0];
 
-            callback(asset);
+            callback(assets);
         }
         
         /// <summary>
